@@ -5,10 +5,8 @@ using MelveVo.Plugin.Misc.ImageSitemap.Factories;
 using Microsoft.AspNetCore.Routing;
 using Nop.Core;
 using Nop.Core.Infrastructure;
-using Nop.Services.Cms;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
-using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Plugins;
@@ -47,7 +45,7 @@ public class ImageSitemapPlugin : BasePlugin, IMiscPlugin,
     public override string GetConfigurationPageUrl()
     {
         return
-            $"{_webHelper.GetStoreLocation(null)}Admin/MelveVoImageSitemap/Configure";
+            $"{_webHelper.GetStoreLocation(null)}Admin/ImageSitemapSettings/Configure";
     }
 
     public async Task ManageSiteMapAsync(SiteMapNode rootNode)
@@ -81,7 +79,7 @@ public class ImageSitemapPlugin : BasePlugin, IMiscPlugin,
             Title = await loc.GetResourceAsync("MelveVoPlugin.Misc.ImageSitemap.Settings"),
             ControllerName = "",
             ActionName = "",
-            Url = "../Admin/MelveVoImageSitemap/Configure",
+            Url = "../Admin/ImageSitemapSettings/Configure",
             Visible = true,
             RouteValues = new RouteValueDictionary { { "area", null } },
             SystemName = "ZENDATRA.WishlistPDF.Configution",

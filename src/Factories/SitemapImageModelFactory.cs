@@ -628,13 +628,13 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 						if (!string.IsNullOrWhiteSpace(image.Title))
 						{
 							var tmp = await XmlHelper.XmlEncodeAsync(image.Title);
-							await writer.WriteElementStringAsync("image", "caption", null, tmp);
+							await writer.WriteElementStringAsync("image", "title", null, tmp);
 						}
 
 						if (!string.IsNullOrWhiteSpace(image.Caption))
 						{
 							var tmp = await XmlHelper.XmlEncodeAsync(image.Caption);
-							await writer.WriteElementStringAsync("image", "title", null, tmp);
+							await writer.WriteElementStringAsync("image", "caption", null, tmp);
 						}
 
 						if (!string.IsNullOrWhiteSpace(siteMapGeo))

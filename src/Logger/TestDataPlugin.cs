@@ -4,6 +4,7 @@ using Nop.Core.Infrastructure;
 using Nop.Services.Configuration;
 using Nop.Services.Stores;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -56,7 +57,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Logger
             {
                 return;
             }
-            var regResult = service.GetSettingByKey<string>(PluginLog.SystemName3);
+            var regResult = service.GetSettingByKey<string>($"{nameof(ImageSitemapSettings)}.{nameof(ImageSitemapSettings.SerialNumber)}");
             if (string.IsNullOrWhiteSpace(regResult))
             {
                 regResult = "";
@@ -106,15 +107,15 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Logger
             string url;
             var regResult = RegResult;
             string date = "";
-            if (!string.IsNullOrWhiteSpace(regResult) && regResult.StartsWith("21F2") && regResult.Length >= 12)
+            if (!string.IsNullOrWhiteSpace(regResult) && regResult.StartsWith("21F2") && regResult.Length >= 14)
             {
-                string type = regResult.Substring(10, 2);
+                string type = regResult.Substring(12, 2);
                 if (type.Equals("08") || type.Equals("cm"))
                 {
                     int day = 0;
                     int month = 0;
                     int year = 0;
-                    if (!int.TryParse(regResult.Substring(2, 2), out day) || !int.TryParse(regResult.Substring(4, 2), out month) || !int.TryParse(regResult.Substring(6, 4), out year))
+                    if (!int.TryParse(regResult.Substring(4, 2), out day) || !int.TryParse(regResult.Substring(6, 2), out month) || !int.TryParse(regResult.Substring(8, 4), out year))
                     {
                         IsRegisted = false;
                         ErrorMessage = "Validation check failed.";
@@ -167,7 +168,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Logger
                                     }
                                 }
 
-                                regResult = regResult.Substring(12);
+                                regResult = regResult.Substring(14);
                                 endDate = vdata.Value;
                                 date = endDate.ToString("yyMMdd");
                             }
@@ -251,6 +252,106 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Logger
             return false;
         }
 
+        /// <summary>
+        /// Setting key of the licence server's address
+        /// </summary>
+        public const string LicenceServerUrlSettingKey = "MelveVo.ImageSitemap.LicenceServerUrl";
+
+        /// <summary>
+        /// End of the trial that the licence server granted
+        /// </summary>
+        private static DateTime? TrialPeriodEnd;
+
+        private readonly List<string> Errors = new List<string>();
+
+        private string Debug = "";
+
+        public Task RefreshRegisterAsync()
+        {
+            RefreshRegister();
+            return Task.CompletedTask;
+        }
+
+        public Task<LicenseStatus> GetLicenseStatusAsync()
+        {
+            if (IsRegisted)
+            {
+                return Task.FromResult(LicenseStatus.Registered);
+            }
+            if (IsExpired)
+            {
+                return Task.FromResult(LicenseStatus.MaintenanceExpired);
+            }
+            return Task.FromResult(TrialPeriodEnd > DateTime.UtcNow ? LicenseStatus.Trial : LicenseStatus.NotRegistered);
+        }
+
+        public Task<string> GetStoreUrlAsync()
+        {
+            return Task.FromResult(StoreUrl);
+        }
+
+        public Task<string> GetMessageAboutLicenceAsync()
+        {
+            if (IsRegisted)
+            {
+                return Task.FromResult("");
+            }
+            return Task.FromResult(string.IsNullOrEmpty(ErrorMessage) ? $"The plugin is not registered for {StoreUrl}." : ErrorMessage);
+        }
+
+        public string GetTrialPeriodEnd()
+        {
+            return TrialPeriodEnd > DateTime.UtcNow ? TrialPeriodEnd.Value.ToString("yyyy-MM-dd") : "";
+        }
+
+        /// <summary>
+        /// Asks the licence server to renew the trial for the store URL; it answers the trial's end
+        /// </summary>
+        /// <returns>Whether the server renewed it</returns>
+        public async Task<bool> RenewTrialPeriodAsync()
+        {
+            Errors.Clear();
+            var serverUrl = EngineContext.Current.Resolve<ISettingService>().GetSettingByKey<string>(LicenceServerUrlSettingKey);
+            var debug = new StringBuilder($"RenewTrialPeriod: POST {serverUrl} storeUrl={StoreUrl}");
+            try
+            {
+                using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+                var response = await client.PostAsync(serverUrl, new FormUrlEncodedContent(new Dictionary<string, string> { ["storeUrl"] = StoreUrl }));
+                var answer = await response.Content.ReadAsStringAsync();
+                debug.Append($" => {(int)response.StatusCode} {answer}");
+                if (response.IsSuccessStatusCode && DateTime.TryParse(answer, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var trialEnd))
+                {
+                    TrialPeriodEnd = trialEnd;
+                    return true;
+                }
+                Errors.Add(string.IsNullOrWhiteSpace(answer) ? $"The licence server answered {(int)response.StatusCode}." : answer);
+            }
+            catch (Exception exc)
+            {
+                debug.Append($" => {exc.Message}");
+                Errors.Add(exc.Message);
+            }
+            finally
+            {
+                Debug = debug.ToString();
+            }
+            return false;
+        }
+
+        public string GetDebug()
+        {
+            return Debug;
+        }
+
+        public bool HasErrors()
+        {
+            return Errors.Any();
+        }
+
+        public IList<string> GetErrors()
+        {
+            return Errors;
+        }
     }
 
 

@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Models
     /// flag marks whether the value applies to the store chosen in ActiveStoreScopeConfiguration,
     /// where 0 means all stores.
     /// </summary>
-    public class ImageSitemapSettingsModel : BaseNopModel
+    public record ImageSitemapSettingsModel : BaseNopModel
     {
         public int ActiveStoreScopeConfiguration { get; set; }
 

@@ -7,7 +7,6 @@ using Nop.Core;
 using Nop.Core.Domain.Media;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
-using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Security;
@@ -27,7 +26,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers.Admin
         private readonly ILocalizationService _localizationService;
         private readonly TestDataPlugin _fnsDP;
         private bool _showDebugInfo;
-        private readonly FNSLogger _fnsLogger;
+        private readonly ZENDATRALogger _fnsLogger;
 
         public ImageSitemapSettingsController(ISitemapImageModelFactory sitemapImageModelFactory
             , ISettingService settingService
@@ -37,7 +36,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers.Admin
             , IStoreContext storeContext
             , ImageSitemapSettings pluginSettings
             , TestDataPlugin vsn
-            , FNSLogger fnsLogger
+            , ZENDATRALogger fnsLogger
             )
         {
             _sitemapImageModelFactory = sitemapImageModelFactory;
