@@ -42,12 +42,13 @@ public class HomeController : Controller
 
     public async Task<IActionResult> Index()
     {
+        var plugin = Plugin;
         var menu = new SiteMapNode();
-        if (_descriptor.Installed && Plugin is IAdminMenuPlugin menuPlugin)
+        if (_descriptor.Installed && plugin is IAdminMenuPlugin menuPlugin)
             await menuPlugin.ManageSiteMapAsync(menu);
 
         var storeScope = await HttpContext.RequestServices.GetRequiredService<Nop.Core.IStoreContext>().GetActiveStoreScopeConfigurationAsync();
-        return View("~/Views/Admin.cshtml", new AdminPage(_descriptor, Plugin.GetConfigurationPageUrl(), menu, _storeService.GetAllStores(), storeScope));
+        return View("~/Views/Admin.cshtml", new AdminPage(_descriptor, plugin.GetConfigurationPageUrl(), menu, _storeService.GetAllStores(), storeScope));
     }
 
     [HttpPost]
