@@ -70,7 +70,8 @@ public class AdminTests
 
         Assert.DoesNotContain("The settings have been saved.", Alerts(page));
         Assert.Contains("name=\"Title\"", page);
-        Assert.Equal(("", "caption"), ((await host.PluginSettingsAsync()).Title, (await host.PluginSettingsAsync()).Caption));
+        settings = await host.PluginSettingsAsync();
+        Assert.Equal(("", "caption"), (settings.Title, settings.Caption));
     }
 
     [Fact]
