@@ -78,11 +78,13 @@ public class AdminTests
     public async Task Without_the_permission_every_action_is_denied()
     {
         using var host = new StoreHost(withholdPermissions: true);
-        var browser = await host.InstalledAsync();
+        await host.InstalledAsync();
+        var browser = host.Browser(followRedirects: false);
 
         foreach (var action in new[] { "Configure", "ClearLogFile", "GetLogFile", "DeleteSitemapFiles", "ExtendTrial" })
             Assert.Equal(HttpStatusCode.Forbidden, (await browser.GetAsync($"/Admin/ImageSitemapSettings/{action}")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await browser.PostAsync("/Admin/ImageSitemapSettings/Configure", new FormUrlEncodedContent(AllOn.Select(field => KeyValuePair.Create(field.Item1, field.Item2))))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await browser.PostAsync("/Admin/ImageSitemapSettings/Configure", new FormUrlEncodedContent(new[] { KeyValuePair.Create("Title", "denied") }))).StatusCode);
+        Assert.True((await host.PluginSettingsAsync()).Enabled);
         Assert.DoesNotContain("Settings</a>", await browser.GetStringAsync("/Admin"));
     }
 }

@@ -39,7 +39,8 @@ public class StoreHost : WebApplicationFactory<Program>
 
     public Task<ImageSitemapSettings> PluginSettingsAsync(int storeId = 0) => Settings.LoadSettingAsync<ImageSitemapSettings>(storeId);
 
-    public HttpClient Browser(string host = "127.0.0.1:5000") => CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri($"http://{host}/") });
+    public HttpClient Browser(string host = "127.0.0.1:5000", bool followRedirects = true) =>
+        CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri($"http://{host}/"), AllowAutoRedirect = followRedirects });
 
     /// <summary>A browser on the admin, after Install</summary>
     public async Task<HttpClient> InstalledAsync()
