@@ -187,13 +187,13 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 			// From xml spec valid chars:
 			// #x9 | #xA | #xD | [#x20-#xD7FF] | [#xE000-#xFFFD] | [#x10000-#x10FFFF]    
 			// any Unicode character, excluding the surrogate blocks, FFFE, and FFFF.
-			return new string(value.Where(value =>
-				value == 0x9 ||
-				value == 0xA ||
-				value == 0xD ||
-				(value >= 0x20 && value <= 0xD7FF) ||
-				(value >= 0xE000 && value <= 0xFFFD) ||
-				(value >= 0x10000 && value <= 0x10FFFF)).ToArray());
+			return new string(value.Where((ch, index) =>
+				ch == 0x9 ||
+				ch == 0xA ||
+				ch == 0xD ||
+				(ch >= 0x20 && ch <= 0xD7FF) ||
+				(ch >= 0xE000 && ch <= 0xFFFD) ||
+				char.IsSurrogatePair(value, index) || (index > 0 && char.IsSurrogatePair(value, index - 1))).ToArray());
 		}
 
 
@@ -219,6 +219,10 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 					value = value.Replace("sku", tokenValue.Sku);
 				if (tokens.Contains("gtin"))
 					value = value.Replace("gtin", tokenValue.Gtin);
+				if (tokens.Contains("categoryname"))
+					value = value.Replace("categoryname", entityType == EntityType.Category ? tokenValue.Name : "");
+				if (tokens.Contains("manufacturername"))
+					value = value.Replace("manufacturername", entityType == EntityType.Manufacturer ? tokenValue.Name : "");
 				if (tokens.Contains("adminComment"))
 					value = value.Replace("adminComment", tokenValue.AdminComment);
 				if (tokens.Contains("storeurl"))
@@ -488,7 +492,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 					{
 						Name = await _localizationService.GetLocalizedAsync(product, product => product.Name),
 						Sku = product.Sku,
-						Gtin = product.ManufacturerPartNumber,
+						Gtin = product.Gtin,
 						AdminComment = product.AdminComment
 		};
 					var images = new List<ImageUrl>();
@@ -585,10 +589,10 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 		{
 			var siteMapGeo = "";
 			if (!string.IsNullOrWhiteSpace(_imageSitemapSettings.GeoLocation))
-				siteMapGeo = await XmlHelper.XmlEncodeAsync(_imageSitemapSettings.GeoLocation);
+				siteMapGeo = _RemoveInvalidXmlChars(_imageSitemapSettings.GeoLocation);
 			var siteMapLicense = "";
 			if (!string.IsNullOrWhiteSpace(_imageSitemapSettings.License))
-				siteMapLicense = await XmlHelper.XmlEncodeAsync(_imageSitemapSettings.License);
+				siteMapLicense = _RemoveInvalidXmlChars(_imageSitemapSettings.License);
 
 			var writer = XmlWriter.Create(stream, new XmlWriterSettings
 			{
@@ -608,7 +612,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 				//loop through each URL and write the entries
 				foreach (var sitemapUrl in sitemapUrls)
 				{
-					var urlRecord = await XmlHelper.XmlEncodeAsync(sitemapUrl.Loc);
+					var urlRecord = sitemapUrl.Loc;
 					if (string.IsNullOrWhiteSpace(urlRecord) || sitemapUrl.Image is null || !sitemapUrl.Image.Any())
 						continue;
 
@@ -621,19 +625,19 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 					foreach (var image in sitemapUrl.Image)
 					{
 						await writer.WriteStartElementAsync("image", "image", null);
-						var uploads = await XmlHelper.XmlEncodeAsync(image.Loc);
+						var uploads = image.Loc;
 						await writer.WriteElementStringAsync("image", "loc", null, uploads);
 
 						//fields
 						if (!string.IsNullOrWhiteSpace(image.Title))
 						{
-							var tmp = await XmlHelper.XmlEncodeAsync(image.Title);
+							var tmp = _RemoveInvalidXmlChars(image.Title);
 							await writer.WriteElementStringAsync("image", "title", null, tmp);
 						}
 
 						if (!string.IsNullOrWhiteSpace(image.Caption))
 						{
-							var tmp = await XmlHelper.XmlEncodeAsync(image.Caption);
+							var tmp = _RemoveInvalidXmlChars(image.Caption);
 							await writer.WriteElementStringAsync("image", "caption", null, tmp);
 						}
 

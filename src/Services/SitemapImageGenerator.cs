@@ -108,9 +108,10 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
 
         private string DisplaySpecialChars(string input)
         {
-            var filtered = input.Where(value =>
+            var filtered = input.Where((value, index) =>
                 (value >= 0x20 && value <= 0xD7FF) ||
                 (value >= 0xE000 && value <= 0xFFFD) ||
+                char.IsSurrogatePair(input, index) || (index > 0 && char.IsSurrogatePair(input, index - 1)) ||
                 value == '\t' || value == '\n' || value == '\r');
             return new string(filtered.ToArray());
         }
@@ -191,8 +192,11 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
                 if (tokens.Contains("%Image.ProductManufacturerPartNumber%"))
                     value = value.Replace("%Image.ProductManufacturerPartNumber%", tokenValue.ManufacturerPartNumber);
 
-                if (tokens.Contains("%Image.ProductName%"))
-                    value = value.Replace("%Image.ProductName%", tokenValue.Name);
+                if (tokens.Contains("%Image.CategoryName%"))
+                    value = value.Replace("%Image.CategoryName%", entityType == EntityType.Category ? tokenValue.Name : "");
+
+                if (tokens.Contains("%Image.ManufacturerName%"))
+                    value = value.Replace("%Image.ManufacturerName%", entityType == EntityType.Manufacturer ? tokenValue.Name : "");
 
                 if (tokens.Contains("%Store.URL%"))
                     value = value.Replace("%Store.URL%", (await GetStoreAsync()).Url);
@@ -480,11 +484,11 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
         {
             string imageGeoLocation = "";
             if (!string.IsNullOrWhiteSpace(_imageSitemapSettings.GeoLocation))
-                imageGeoLocation = await XmlHelper.XmlEncodeAsync(_imageSitemapSettings.GeoLocation);
+                imageGeoLocation = DisplaySpecialChars(_imageSitemapSettings.GeoLocation);
 
             string imageLincense = "";
             if (!string.IsNullOrWhiteSpace(_imageSitemapSettings.License))
-                imageLincense = await XmlHelper.XmlEncodeAsync(_imageSitemapSettings.License);
+                imageLincense = DisplaySpecialChars(_imageSitemapSettings.License);
 
             using (var writer = new XmlTextWriter(stream, Encoding.UTF8) { Formatting = Formatting.Indented })
             {
@@ -496,7 +500,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
 
                 foreach (var url in sitemapUrls)
                 {
-                    var location = await XmlHelper.XmlEncodeAsync(url.Location);
+                    var location = url.Location;
 
                     if (!string.IsNullOrWhiteSpace(location) && url.ImageUrls is not null && url.ImageUrls.Any())
                     {
@@ -508,19 +512,19 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
                         {
                             writer.WriteStartElement("image:image");
 
-                            var encodedImageLocation = await XmlHelper.XmlEncodeAsync(imageUrl.ImageLocation);
-                            writer.WriteElementString("image:loc", encodedImageLocation);
+                            var imageLocation = imageUrl.ImageLocation;
+                            writer.WriteElementString("image:loc", imageLocation);
 
                             if (!string.IsNullOrWhiteSpace(imageUrl.ImageTitle))
                             {
-                                var encodedImageTitle = await XmlHelper.XmlEncodeAsync(imageUrl.ImageTitle);
-                                writer.WriteElementString("image:title", encodedImageTitle);
+                                var imageTitle = DisplaySpecialChars(imageUrl.ImageTitle);
+                                writer.WriteElementString("image:title", imageTitle);
                             }
 
                             if (!string.IsNullOrWhiteSpace(imageUrl.ImageCaption))
                             {
-                                var encodedImageCaption = await XmlHelper.XmlEncodeAsync(imageUrl.ImageCaption);
-                                writer.WriteElementString("image:caption", encodedImageCaption);
+                                var imageCaption = DisplaySpecialChars(imageUrl.ImageCaption);
+                                writer.WriteElementString("image:caption", imageCaption);
                             }
 
                             if (!string.IsNullOrWhiteSpace(imageGeoLocation))

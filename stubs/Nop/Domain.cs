@@ -43,7 +43,7 @@ namespace Nop.Core.Domain.Catalog
     public class Product : CatalogEntity
     {
         public string Sku { get; set; }
-        public string ManufacturerPartNumber { get; set; }
+        public string Gtin { get; set; }
         public string AdminComment { get; set; }
         public bool VisibleIndividually { get; set; } = true;
         public DateTime CreatedOnUtc { get; set; }

@@ -13,7 +13,7 @@ public class SitemapTests
     {
         using var host = new StoreHost();
         var browser = await host.InstalledAsync();
-        await SaveAsync(browser, AllOn.Concat(new[] { ("Title", "productname sku"), ("Caption", "storename storeurl gtin"), ("GeoLocation", "Berlin"), ("License", "https://example.test/licence") }).ToArray());
+        await SaveAsync(browser, AllOn.Concat(new[] { ("Title", "productname & sku"), ("Caption", "storename storeurl gtin|categoryname|manufacturername"), ("GeoLocation", "Berlin"), ("License", "https://example.test/licence?a=1&b=2") }).ToArray());
 
         var urls = (await SitemapAsync(browser)).Root.Elements(Sitemap + "url").ToList();
 
@@ -23,11 +23,13 @@ public class SitemapTests
         var runner = urls[3].Elements(Image + "image").ToList();
         Assert.Equal(new[] { "http://127.0.0.1:5000/images/thumbs/0000003_red-runner.jpeg", "http://127.0.0.1:5000/images/thumbs/0000004_red-runner-side.jpeg" },
             runner.Select(image => image.Element(Image + "loc").Value));
-        Assert.Equal("Red runner RR-1", runner[0].Element(Image + "title").Value);
-        Assert.Equal("Demo store http://127.0.0.1:5000/ 0012345", runner[0].Element(Image + "caption").Value);
+        Assert.Equal("Red runner & RR-1", runner[0].Element(Image + "title").Value);
+        Assert.Equal("Demo store http://127.0.0.1:5000/ 4006381333931||", runner[0].Element(Image + "caption").Value);
         Assert.Equal("Berlin", runner[1].Element(Image + "geo_location").Value);
-        Assert.Equal("https://example.test/licence", runner[1].Element(Image + "license").Value);
-        Assert.Equal("Shoes ", urls[0].Element(Image + "image").Element(Image + "title").Value);
+        Assert.Equal("https://example.test/licence?a=1&b=2", runner[1].Element(Image + "license").Value);
+        Assert.Equal("Shoes & ", urls[0].Element(Image + "image").Element(Image + "title").Value);
+        Assert.Equal("Demo store http://127.0.0.1:5000/ |Shoes|", urls[0].Element(Image + "image").Element(Image + "caption").Value);
+        Assert.Equal("Demo store http://127.0.0.1:5000/ ||Acme", urls[1].Element(Image + "image").Element(Image + "caption").Value);
     }
 
     [Theory]
