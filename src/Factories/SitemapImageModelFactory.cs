@@ -687,7 +687,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 				.Select(group => group.Select(url => url.Value).ToList())
 				.ToList();
 
-			if (sitemaps.Any())
+			if (sitemaps.Any() || id == 0)
 			{
 				await using var stream = new MemoryStream();
 				if (id > 0)
@@ -702,7 +702,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 					if (numberOfParts > 1)
 						await WriteSitemapIndexAsync(stream, sitemaps.Count);
 					else
-						await _WriteSitemapAsync(stream, sitemaps.First());
+						await _WriteSitemapAsync(stream, sitemapUrls);
 				}
 
 				if (_fileProvider.FileExists(fullPath))

@@ -36,15 +36,16 @@ public class SitemapTests
     [InlineData("SitemapIncludeCategories", "acme blue-boot red-runner")]
     [InlineData("SitemapIncludeManufacturers", "shoes blue-boot red-runner")]
     [InlineData("SitemapIncludeProducts", "shoes acme")]
+    [InlineData("SitemapIncludeCategories SitemapIncludeManufacturers SitemapIncludeProducts", "")]
     public async Task An_include_setting_turned_off_leaves_its_kind_out(string setting, string pages)
     {
         using var host = new StoreHost();
         var browser = await host.InstalledAsync();
-        await SaveAsync(browser, AllOn.Where(field => field.Item1 != setting).ToArray());
+        await SaveAsync(browser, AllOn.Where(field => !setting.Split(' ').Contains(field.Item1)).ToArray());
 
         var locs = (await SitemapAsync(browser)).Root.Elements(Sitemap + "url").Select(url => url.Element(Sitemap + "loc").Value);
 
-        Assert.Equal(pages.Split(' ').Select(page => $"http://127.0.0.1:5000/{page}"), locs);
+        Assert.Equal(pages.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(page => $"http://127.0.0.1:5000/{page}"), locs);
     }
 
     [Fact]
