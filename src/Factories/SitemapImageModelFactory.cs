@@ -625,8 +625,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 					foreach (var image in sitemapUrl.Image)
 					{
 						await writer.WriteStartElementAsync("image", "image", null);
-						var uploads = image.Loc;
-						await writer.WriteElementStringAsync("image", "loc", null, uploads);
+						await writer.WriteElementStringAsync("image", "loc", null, image.Loc);
 
 						//fields
 						if (!string.IsNullOrWhiteSpace(image.Title))

@@ -512,8 +512,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
                         {
                             writer.WriteStartElement("image:image");
 
-                            var imageLocation = imageUrl.ImageLocation;
-                            writer.WriteElementString("image:loc", imageLocation);
+                            writer.WriteElementString("image:loc", imageUrl.ImageLocation);
 
                             if (!string.IsNullOrWhiteSpace(imageUrl.ImageTitle))
                             {
