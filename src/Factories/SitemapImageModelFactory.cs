@@ -458,10 +458,10 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 							{
 								Name = await _localizationService.GetLocalizedAsync(manufacturer, manufacturer => manufacturer.Name),
 							};
-							var caption = await _BuildImageValue(_imageSitemapSettings.Title, _titleTokens, tokenValue, picture, EntityType.Manufacturer);
-							var title = await _BuildImageValue(_imageSitemapSettings.Caption, _captionTokens, tokenValue, picture, EntityType.Manufacturer);
+							var title = await _BuildImageValue(_imageSitemapSettings.Title, _titleTokens, tokenValue, picture, EntityType.Manufacturer);
+							var caption = await _BuildImageValue(_imageSitemapSettings.Caption, _captionTokens, tokenValue, picture, EntityType.Manufacturer);
 							if (!string.IsNullOrWhiteSpace(pictureUrl))
-								return new SitemapImageUrl(url, new List<ImageUrl> { new ImageUrl(pictureUrl, caption, title) });
+								return new SitemapImageUrl(url, new List<ImageUrl> { new ImageUrl(pictureUrl, title, caption) });
 						}
 					}
 					return null;
