@@ -227,15 +227,13 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 					value = value.Replace("adminComment", tokenValue.AdminComment);
 				if (tokens.Contains("storeurl"))
 				{
-					var storeurl = value;
 					var store = await _GetStore();
-					value = storeurl.Replace("storeurl", store.Url);
+					value = value.Replace("storeurl", store.Url);
 				}
 				if (tokens.Contains("storename"))
 				{
-					var storename = value;
 					var store = await _GetStore();
-					value = storename.Replace("storename", store.Name);
+					value = value.Replace("storename", store.Name);
 				}
 				if (tokens.Contains("title"))
 				{
@@ -447,9 +445,8 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 				{
 					if (manufacturer.PictureId > 0)
 					{
-						var urlHelper = _nopUrlHelper;
 						var seName = await _urlRecordService.GetSeNameAsync(manufacturer);
-						var url = await urlHelper.RouteGenericUrlAsync<Manufacturer>(new { SeName = seName }, protocol);
+						var url = await _nopUrlHelper.RouteGenericUrlAsync<Manufacturer>(new { SeName = seName }, protocol);
 						var picture = await _pictureService.GetPictureByIdAsync(manufacturer.PictureId);
 						if (picture != null)
 						{
@@ -477,7 +474,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 			var store = await _GetStore();
 			var protocol = await GetProtocol();
 
-			var products = await (await _productService.SearchProductsAsync(pageSize: int.MaxValue,
+			return await (await _productService.SearchProductsAsync(pageSize: int.MaxValue,
 					storeId: store.Id, visibleIndividuallyOnly: true, orderBy: ProductSortingEnum.CreatedOn))
 				.SelectAwait(async product =>
 				{
@@ -485,9 +482,8 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 					if (!pictures.Any())
 						return null;
 
-					var urlHelper = _nopUrlHelper;
 					var seName = await _urlRecordService.GetSeNameAsync(product);
-					var url = await urlHelper.RouteGenericUrlAsync<Product>(new { SeName = seName }, protocol);
+					var url = await _nopUrlHelper.RouteGenericUrlAsync<Product>(new { SeName = seName }, protocol);
 					var tokenValue = new TokenValue
 					{
 						Name = await _localizationService.GetLocalizedAsync(product, product => product.Name),
@@ -512,7 +508,6 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 
 					return images.Any() ? new SitemapImageUrl(url, images) : null;
 				}).Where(p => p != null).ToListAsync();
-			return products;
 		}
 		/// <summary>
 		/// Gets a list of all categories
@@ -538,9 +533,8 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 				if (string.IsNullOrWhiteSpace(pictureUrl))
 					continue;
 
-				var urlHelper = _nopUrlHelper;
 				var seName = await _urlRecordService.GetSeNameAsync(category);
-				var url = await urlHelper.RouteGenericUrlAsync<Category>(new { SeName = seName }, protocol);
+				var url = await _nopUrlHelper.RouteGenericUrlAsync<Category>(new { SeName = seName }, protocol);
 				var tokenValue = new TokenValue
 				{
 					Name = await _localizationService.GetLocalizedAsync(category, category => category.Name),
@@ -612,14 +606,13 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 				//loop through each URL and write the entries
 				foreach (var sitemapUrl in sitemapUrls)
 				{
-					var urlRecord = sitemapUrl.Loc;
-					if (string.IsNullOrWhiteSpace(urlRecord) || sitemapUrl.Image is null || !sitemapUrl.Image.Any())
+					if (string.IsNullOrWhiteSpace(sitemapUrl.Loc) || sitemapUrl.Image is null || !sitemapUrl.Image.Any())
 						continue;
 
 					await writer.WriteStartElementAsync("url");
 
 					//url
-					await writer.WriteElementStringAsync("loc", urlRecord, "");
+					await writer.WriteElementStringAsync("loc", sitemapUrl.Loc, "");
 
 					//images
 					foreach (var image in sitemapUrl.Image)
@@ -629,16 +622,10 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Factories
 
 						//fields
 						if (!string.IsNullOrWhiteSpace(image.Title))
-						{
-							var tmp = _RemoveInvalidXmlChars(image.Title);
-							await writer.WriteElementStringAsync("image", "title", null, tmp);
-						}
+							await writer.WriteElementStringAsync("image", "title", null, _RemoveInvalidXmlChars(image.Title));
 
 						if (!string.IsNullOrWhiteSpace(image.Caption))
-						{
-							var tmp = _RemoveInvalidXmlChars(image.Caption);
-							await writer.WriteElementStringAsync("image", "caption", null, tmp);
-						}
+							await writer.WriteElementStringAsync("image", "caption", null, _RemoveInvalidXmlChars(image.Caption));
 
 						if (!string.IsNullOrWhiteSpace(siteMapGeo))
 							await writer.WriteElementStringAsync("image", "geo_location", null, siteMapGeo);
