@@ -53,7 +53,7 @@ public class ImageSitemapPlugin : BasePlugin, IMiscPlugin,
         if (await EngineContext.Current.Resolve<IPermissionService>().AuthorizeAsync(StandardPermissionProvider.ManageSettings) == false)
             return;
 
-        var loc = EngineContext.Current.Resolve<ILocalizationService>();
+        var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
 
         //Configuration
         var pluginNode = rootNode.ChildNodes.FirstOrDefault(x =>
@@ -74,9 +74,9 @@ public class ImageSitemapPlugin : BasePlugin, IMiscPlugin,
             rootNode.ChildNodes.Add(pluginNode);
         }
 
-        var WishlistPDFNode = new SiteMapNode
+        var settingsNode = new SiteMapNode
         {
-            Title = await loc.GetResourceAsync("MelveVoPlugin.Misc.ImageSitemap.Settings"),
+            Title = await localizationService.GetResourceAsync("MelveVoPlugin.Misc.ImageSitemap.Settings"),
             ControllerName = "",
             ActionName = "",
             Url = "../Admin/ImageSitemapSettings/Configure",
@@ -86,7 +86,7 @@ public class ImageSitemapPlugin : BasePlugin, IMiscPlugin,
             IconClass = "fas fa-table"
         };
 
-        pluginNode.ChildNodes.Add(WishlistPDFNode);
+        pluginNode.ChildNodes.Add(settingsNode);
 
         pluginNode.ChildNodes = pluginNode.ChildNodes.OrderBy(p => p.Title).ToList();
     }
