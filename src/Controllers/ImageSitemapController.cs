@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers
         private readonly ISitemapImageModelFactory _sitemapImageModelFactory;
         private readonly ILogger _logger;
         private readonly ImageSitemapSettings _imageSitemapSettings;
-        private readonly TestDataPlugin _iD;
+        private readonly TestDataPlugin _testDataPlugin;
 
         private readonly MelveVo.Plugin.Misc.ImageSitemap.Logger.ZENDATRALogger _zendatraLogger;
 
@@ -35,13 +35,13 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers
 
         #region Ctor
 
-        public ImageSitemapController(ISitemapImageModelFactory sitemapImageModelFactory, ILogger logger, ImageSitemapSettings imageSitemapSettings, TestDataPlugin vsn,
+        public ImageSitemapController(ISitemapImageModelFactory sitemapImageModelFactory, ILogger logger, ImageSitemapSettings imageSitemapSettings, TestDataPlugin testDataPlugin,
             MelveVo.Plugin.Misc.ImageSitemap.Logger.ZENDATRALogger zendatraLogger)
         {
             _sitemapImageModelFactory = sitemapImageModelFactory;
             _logger = logger;
             _imageSitemapSettings = imageSitemapSettings;
-            _iD = vsn;
+            _testDataPlugin = testDataPlugin;
             _showDebugInfo = _imageSitemapSettings.showDebugInfo;
             _zendatraLogger = zendatraLogger;
         }
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers
 
             try
             {
-                var license = await _iD.GetLicenseStatusAsync();
+                var license = await _testDataPlugin.GetLicenseStatusAsync();
                 await log($"ISL => {license}");
             }
             catch (Exception exc)

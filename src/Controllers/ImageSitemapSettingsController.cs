@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers
             IPermissionService permissionService, ILocalizationService localizationService,
             INotificationService notificationService, IStoreService storeService,
             IWorkContext workContext, IStoreContext storeContext, IStaticCacheManager staticCacheManager,
-            ImageSitemapSettings pluginSettings, TestDataPlugin vsn, ZENDATRALogger zendatraLogger
+            ImageSitemapSettings pluginSettings, TestDataPlugin testDataPlugin, ZENDATRALogger zendatraLogger
         )
         {
             this._settingService = settingService;
@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers
             this._workContext = workContext;
             this._storeContext = storeContext;
             this._staticCacheManager = staticCacheManager;
-            this._testDataPlugin = vsn;
+            this._testDataPlugin = testDataPlugin;
             showDebugInfo = pluginSettings.showDebugInfo;
             this._logger = zendatraLogger;
         }
@@ -252,7 +252,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers
             else
             {
                 LogDebugMessage(_testDataPlugin.GetDebug());
-                if ((_testDataPlugin).HasErrors())
+                if (_testDataPlugin.HasErrors())
                 {
                     foreach (var error in _testDataPlugin.GetErrors())
                     {

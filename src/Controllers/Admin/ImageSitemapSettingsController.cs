@@ -35,7 +35,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers.Admin
             , INotificationService notificationService
             , IStoreContext storeContext
             , ImageSitemapSettings pluginSettings
-            , TestDataPlugin vsn
+            , TestDataPlugin testDataPlugin
             , ZENDATRALogger fnsLogger
             )
         {
@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers.Admin
             _localizationService = localizationService;
             _notificationService = notificationService;
             _storeContext = storeContext;
-            _fnsDP = vsn;
+            _fnsDP = testDataPlugin;
             _showDebugInfo = pluginSettings.showDebugInfo;
             _fnsLogger = fnsLogger;
         }
@@ -121,7 +121,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers.Admin
             //если мультимагазин, то заполняем значения настроек для магазина
             if (storeScope > 0)
             {
-                configModel.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(configureSettings, x => x.Enabled, storeScope); ;
+                configModel.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(configureSettings, x => x.Enabled, storeScope);
                 configModel.Title_OverrideForStore = await _settingService.SettingExistsAsync(configureSettings, x => x.Title, storeScope);
                 configModel.Caption_OverrideForStore = await _settingService.SettingExistsAsync(configureSettings, x => x.Caption, storeScope);
                 configModel.GeoLocation_OverrideForStore = await _settingService.SettingExistsAsync(configureSettings, x => x.GeoLocation, storeScope);
