@@ -106,7 +106,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
                 await _zendatraLogger.LogMessageAsync(message);
         }
 
-        private string DisplaySpecialChars(string input)
+        private string RemoveInvalidXmlChars(string input)
         {
             var filtered = input.Where((value, index) =>
                 (value >= 0x20 && value <= 0xD7FF) ||
@@ -324,8 +324,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
 
                         if (picture is not null)
                         {
-                            var pictureMeta = await _pictureService.GetPictureUrlAsync(picture, showDefaultPicture: false, storeLocation: store.Url, defaultPictureType: PictureType.Entity);
-                            var imageLocation = pictureMeta.Url;
+                            var imageLocation = (await _pictureService.GetPictureUrlAsync(picture, showDefaultPicture: false, storeLocation: store.Url, defaultPictureType: PictureType.Entity)).Url;
 
                             if (!string.IsNullOrWhiteSpace(imageLocation))
                             {
@@ -368,8 +367,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
 
                         if (picture is not null)
                         {
-                            var pictureMeta = await _pictureService.GetPictureUrlAsync(picture, showDefaultPicture: false, storeLocation: store.Url, defaultPictureType: PictureType.Entity);
-                            var imageLocation = pictureMeta.Url;
+                            var imageLocation = (await _pictureService.GetPictureUrlAsync(picture, showDefaultPicture: false, storeLocation: store.Url, defaultPictureType: PictureType.Entity)).Url;
 
                             if (!string.IsNullOrWhiteSpace(imageLocation))
                             {
@@ -420,17 +418,14 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
                         var imageUrls = new List<ImageUrl>();
                         foreach (var picture in pictures)
                         {
-                            var pictureMeta = await _pictureService.GetPictureUrlAsync(picture, showDefaultPicture: false, storeLocation: store.Url, defaultPictureType: PictureType.Entity);
-                            var imageLocation = pictureMeta.Url;
+                            var imageLocation = (await _pictureService.GetPictureUrlAsync(picture, showDefaultPicture: false, storeLocation: store.Url, defaultPictureType: PictureType.Entity)).Url;
 
                             if (string.IsNullOrWhiteSpace(imageLocation))
                                 continue;
 
-                            var titleRaw = await ReplaceTokensAsync(_imageSitemapSettings.Title, _titleTokens, tokenValue, picture, EntityType.Product);
-                            var imageTitle = DisplaySpecialChars(titleRaw);
+                            var imageTitle = RemoveInvalidXmlChars(await ReplaceTokensAsync(_imageSitemapSettings.Title, _titleTokens, tokenValue, picture, EntityType.Product));
 
-                            var captionRaw = await ReplaceTokensAsync(_imageSitemapSettings.Caption, _captionTokens, tokenValue, picture, EntityType.Product);
-                            var imageCaption = DisplaySpecialChars(captionRaw);
+                            var imageCaption = RemoveInvalidXmlChars(await ReplaceTokensAsync(_imageSitemapSettings.Caption, _captionTokens, tokenValue, picture, EntityType.Product));
 
                             imageUrls.Add(new ImageUrl(imageLocation, imageTitle, imageCaption));
                         }
@@ -484,11 +479,11 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
         {
             string imageGeoLocation = "";
             if (!string.IsNullOrWhiteSpace(_imageSitemapSettings.GeoLocation))
-                imageGeoLocation = DisplaySpecialChars(_imageSitemapSettings.GeoLocation);
+                imageGeoLocation = RemoveInvalidXmlChars(_imageSitemapSettings.GeoLocation);
 
-            string imageLincense = "";
+            string imageLicense = "";
             if (!string.IsNullOrWhiteSpace(_imageSitemapSettings.License))
-                imageLincense = DisplaySpecialChars(_imageSitemapSettings.License);
+                imageLicense = RemoveInvalidXmlChars(_imageSitemapSettings.License);
 
             using (var writer = new XmlTextWriter(stream, Encoding.UTF8) { Formatting = Formatting.Indented })
             {
@@ -515,22 +510,16 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
                             writer.WriteElementString("image:loc", imageUrl.ImageLocation);
 
                             if (!string.IsNullOrWhiteSpace(imageUrl.ImageTitle))
-                            {
-                                var imageTitle = DisplaySpecialChars(imageUrl.ImageTitle);
-                                writer.WriteElementString("image:title", imageTitle);
-                            }
+                                writer.WriteElementString("image:title", RemoveInvalidXmlChars(imageUrl.ImageTitle));
 
                             if (!string.IsNullOrWhiteSpace(imageUrl.ImageCaption))
-                            {
-                                var imageCaption = DisplaySpecialChars(imageUrl.ImageCaption);
-                                writer.WriteElementString("image:caption", imageCaption);
-                            }
+                                writer.WriteElementString("image:caption", RemoveInvalidXmlChars(imageUrl.ImageCaption));
 
                             if (!string.IsNullOrWhiteSpace(imageGeoLocation))
                                 writer.WriteElementString("image:geo_location", imageGeoLocation);
 
-                            if (!string.IsNullOrWhiteSpace(imageLincense))
-                                writer.WriteElementString("image:license", imageLincense);
+                            if (!string.IsNullOrWhiteSpace(imageLicense))
+                                writer.WriteElementString("image:license", imageLicense);
 
                             writer.WriteEndElement();
                         }
@@ -566,27 +555,27 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Services
         {
             var sitemapUrls = await GenerateUrlsAsync();
 
-            var sitemapNumber = sitemapUrls.Select((url, index) => new { Index = index, Url = url })
+            var sitemaps = sitemapUrls.Select((url, index) => new { Index = index, Url = url })
                 .GroupBy(group => group.Index / NopSeoDefaults.SitemapMaxUrlNumber)
                 .Select(group => group.Select(url => url.Url).ToList())
                 .ToList();
 
-            if (!sitemapNumber.Any())
+            if (!sitemaps.Any())
                 return;
 
             if (id.HasValue)
             {
-                if (id == 0 || id > sitemapNumber.Count)
+                if (id == 0 || id > sitemaps.Count)
                     return;
 
-                await WriteSitemapAsync(stream, sitemapNumber.ElementAt(id.Value - 1));
+                await WriteSitemapAsync(stream, sitemaps.ElementAt(id.Value - 1));
                 return;
             }
 
             if (sitemapUrls.Count >= NopSeoDefaults.SitemapMaxUrlNumber)
-                await WriteSitemapIndexAsync(stream, sitemapNumber.Count);
+                await WriteSitemapIndexAsync(stream, sitemaps.Count);
             else
-                await WriteSitemapAsync(stream, sitemapNumber.First());
+                await WriteSitemapAsync(stream, sitemaps.First());
         }
 
         #endregion
