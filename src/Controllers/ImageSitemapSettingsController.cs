@@ -170,7 +170,7 @@ namespace MelveVo.Plugin.Misc.ImageSitemap.Controllers
             pluginSettings.SitemapIncludeCategories = model.SitemapIncludeCategories;
             pluginSettings.SitemapIncludeManufacturers = model.SitemapIncludeManufacturers;
             pluginSettings.SitemapIncludeProducts = model.SitemapIncludeProducts;
-            pluginSettings.RebuildSitemapXmlAfterHours = (model.RebuildSitemapXmlAfterHours) > 0 ? model.RebuildSitemapXmlAfterHours : 48;
+            pluginSettings.RebuildSitemapXmlAfterHours = model.RebuildSitemapXmlAfterHours > 0 ? model.RebuildSitemapXmlAfterHours : 48;
             pluginSettings.showDebugInfo = model.showDebugInfo;
             pluginSettings.SerialNumber = (string.IsNullOrEmpty(model.SerialNumber)) ? "" : model.SerialNumber.Trim();
 
